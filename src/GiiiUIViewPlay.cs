@@ -238,7 +238,6 @@ public class GiiiUIViewPlay : GiiUIViewBase
         //レコードのクリア
         _messageLog.Clear();
         _messages.Clear();
-        GiiAvatarsManager.getInstance().DisconnectServer();
         ChangeUI("MainUI");
     }
     private void OnViewButtonClicked()

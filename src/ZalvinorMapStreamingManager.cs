@@ -34,7 +34,7 @@ public class ZalvinorMapStreamingManager : MonoBehaviour
         // サーバーからロードしてくるよう置き換え
         Addressables.InternalIdTransformFunc = (location) =>
         {
-            string baseUrl = ZalvinorSystem.ZalvinorAvatarsManager.getInstance().GetServerUrl().TrimEnd('/');
+            string baseUrl = GiiSystem.GiiAvatarsManager.getInstance().GetServerUrl().TrimEnd('/');
             return location.InternalId.Replace("https://dummy", baseUrl);
         };
 

@@ -167,30 +167,31 @@ namespace GiiSystem
         }
         public async void DisconnectServer()
         {
-            if (_channel != null)
-            {
-                try
-                {
-                    await _channel.ShutdownAsync();
-                    Debug.Log("LocationClient: チャンネルをシャットダウンしました");
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError("LocationClient: チャンネルのシャットダウンに失敗しました: " + ex.Message);
-                }
-                await _channel.ShutdownAsync();
-            }
             if (_hub != null)
             {
                 try
                 {
                     await _hub.LeaveAsync();
                     _isConnected = false;
+                    _hub = null;
                     Debug.Log("LocationClient: サーバーから切断しました");
                 }
                 catch (Exception ex)
                 {
                     Debug.LogError("LocationClient: サーバーからの切断に失敗しました: " + ex.Message);
+                }
+            }
+            if (_channel != null)
+            {
+                try
+                {
+                    await _channel.ShutdownAsync();
+                    _channel = null;
+                    Debug.Log("LocationClient: チャンネルをシャットダウンしました");
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogError("LocationClient: チャンネルのシャットダウンに失敗しました: " + ex.Message);
                 }
             }
         }

@@ -4,13 +4,13 @@ using UnityEngine;
 /// Base for UI Toolkit screens. Subclasses override OnInitialize, OnActiveUI and IsHitMenu.
 /// Initialize must run before ChangeUI so that _controller is set.
 /// </summary>
-public class ZalvinorUIViewBase : MonoBehaviour
+public class GiiUIViewBase : MonoBehaviour
 {
-    public ZalvinorUIController _controller;
+    public GiiUIController _controller;
 
     protected GameObject _gameObject;
     
-    public void Initialize(ZalvinorUIController controller, GameObject gameObject)
+    public void Initialize(GiiUIController controller, GameObject gameObject)
     {
         _controller = controller;
         _gameObject = gameObject;

@@ -1,11 +1,11 @@
-using ZalvinorSystem;
+using GiiSystem;
 using UnityEngine;
 
 /// <summary>
 /// Firewood that the avatar picks up, carries in the right hand, and either drops or stokes into
 /// the fire. After stoking it is hidden for 30 seconds, then respawns where it started.
 /// </summary>
-public class ZalvinorItemWoods: ZalvinorItem
+public class GiiItemWoods: GiiItem
 {
     private Renderer _rend;
     private Material[] _originalMaterials;
@@ -49,9 +49,9 @@ public class ZalvinorItemWoods: ZalvinorItem
         return ItemType.WOODS;
     }
 
-    public override ZalvinorAnimController.ActionDef GetAction()
+    public override GiiAnimController.ActionDef GetAction()
     {
-        return ZalvinorAnimController.ActionDef.PICKUP;
+        return GiiAnimController.ActionDef.PICKUP;
     }
 
     public override void ActionItem(Animator animator)
@@ -102,7 +102,7 @@ public class ZalvinorItemWoods: ZalvinorItem
         StartCoroutine(PickDownAfterDelay(bStoke));
     }
 
-    public override void ReleaseItem(Animator animator, ZalvinorAnimController animCtrl)
+    public override void ReleaseItem(Animator animator, GiiAnimController animCtrl)
     {
         if (animator == null || animCtrl == null)
         {
@@ -110,12 +110,12 @@ public class ZalvinorItemWoods: ZalvinorItem
         }
 
         // 焚き火に入れたかどうか
-        var bStoke = ZalvinorAnimController.ActionDef.STOKE == animCtrl.GetAction(animator);
+        var bStoke = GiiAnimController.ActionDef.STOKE == animCtrl.GetAction(animator);
 
         // 焚き火に入れた場合ストーク中になっているので掴み中に戻してもらう
         if (!bStoke)
         {
-            animCtrl.SetAction(animator, ZalvinorAnimController.ActionDef.PICKUP);
+            animCtrl.SetAction(animator, GiiAnimController.ActionDef.PICKUP);
         }
         StartCoroutine(PickDownAfterDelay(bStoke));
     }
@@ -140,7 +140,7 @@ public class ZalvinorItemWoods: ZalvinorItem
             SetVisible(true);
             // Only the client that ran this sequence reports Repop. The remote path runs the same
             // coroutine, so every client that replays a stoke also sends it.
-            ZalvinorAvatarsManager.getInstance().SendFireWoodState(this, ZalvinorShared.Location.ItemState.Repop);
+            GiiAvatarsManager.getInstance().SendFireWoodState(this, GiiShared.Location.ItemState.Repop);
         }
         else
         {
@@ -173,7 +173,7 @@ public class ZalvinorItemWoods: ZalvinorItem
 
     public override Vector3 GetPosition()
     {
-        var player = ZalvinorAvatarsManager.getInstance().GetLocalPlayer();
+        var player = GiiAvatarsManager.getInstance().GetLocalPlayer();
         var dir = (transform.position - player.transform.position).normalized;
         // This is the approach point, 0.5 units short of the wood on the line from the local
         // player.
@@ -182,7 +182,7 @@ public class ZalvinorItemWoods: ZalvinorItem
 
     public override Quaternion GetRotation()
     {
-        var player = ZalvinorAvatarsManager.getInstance().GetLocalPlayer();
+        var player = GiiAvatarsManager.getInstance().GetLocalPlayer();
         return Quaternion.LookRotation(transform.position - player.transform.position);
     }
 

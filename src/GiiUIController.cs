@@ -6,7 +6,7 @@ using UnityEngine.UIElements;
 /// Owns the two cameras, sky and lighting, the UI Toolkit screens, and the progress overlay. It
 /// also wires the player transform into the streaming and NavMesh managers.
 /// </summary>
-public class ZalvinorUIController : MonoBehaviour
+public class GiiUIController : MonoBehaviour
 {
     public enum ChangeCam
     {
@@ -92,7 +92,7 @@ public class ZalvinorUIController : MonoBehaviour
 
         if (bNeedSync)
         { 
-            ZalvinorSystem.ZalvinorAvatarsManager.getInstance().SendSkyState(skyState);
+            GiiSystem.GiiAvatarsManager.getInstance().SendSkyState(skyState);
         }
         else
         {
@@ -119,7 +119,7 @@ public class ZalvinorUIController : MonoBehaviour
     public async void ConnectAvatarServer(string vrmName, string roomName)
     {
         ProgressStart("Connect\r\nMagicOnion");
-        var player = await ZalvinorSystem.ZalvinorAvatarsManager.getInstance().ConnectServer(roomName, vrmName, _startingPoint.position);
+        var player = await GiiSystem.GiiAvatarsManager.getInstance().ConnectServer(roomName, vrmName, _startingPoint.position);
         ProgressEnd();
 
         if (player != null)
@@ -183,17 +183,17 @@ public class ZalvinorUIController : MonoBehaviour
                 break;
         }
 
-        var cameraFps = _fpsCamera.GetComponent<ZalvinorCameraFps>();
-        var camera = _topCamera.GetComponent<ZalvinorCamera>();
+        var cameraFps = _fpsCamera.GetComponent<GiiCameraFps>();
+        var camera = _topCamera.GetComponent<GiiCamera>();
         if (bTpsCameraActive)
         {
             // Requires the local player to exist. Before a connection, GetLocalPlayer has no
             // avatar to target.
-            camera.SetTarget(ZalvinorSystem.ZalvinorAvatarsManager.getInstance().GetLocalPlayer().transform);
+            camera.SetTarget(GiiSystem.GiiAvatarsManager.getInstance().GetLocalPlayer().transform);
         }
         else
         {
-            cameraFps.SetTarget(ZalvinorSystem.ZalvinorAvatarsManager.getInstance().GetLocalPlayer());
+            cameraFps.SetTarget(GiiSystem.GiiAvatarsManager.getInstance().GetLocalPlayer());
         }
         camera.SetActive(bTpsCameraActive);
         cameraFps.SetActive(!bTpsCameraActive);
@@ -238,7 +238,7 @@ public class ZalvinorUIController : MonoBehaviour
         }
 
         // キャッシュパス情報をプラグインに送る
-        ZalvinorSystem.ZalvinorAvatarsManager.getInstance().GetCachePath();
+        GiiSystem.GiiAvatarsManager.getInstance().GetCachePath();
 
         // UI Toolkit 初期化
         string startPage = null;
@@ -259,7 +259,7 @@ public class ZalvinorUIController : MonoBehaviour
             }
 
             var uiDocument = uiDocInstance.GetComponent<UIDocument>();
-            var uiViewBase = uiDocInstance.GetComponent<ZalvinorUIViewBase>();
+            var uiViewBase = uiDocInstance.GetComponent<GiiUIViewBase>();
             if (uiViewBase != null)
             {
                 uiViewBase.Initialize(this, uiDocInstance);
@@ -270,7 +270,7 @@ public class ZalvinorUIController : MonoBehaviour
         OnChangeUI(startPage);
     }   
     
-    public ZalvinorUIViewBase GetZalvinorUI(string prefabName)
+    public GiiUIViewBase GetZalvinorUI(string prefabName)
     {
         // The indexer throws KeyNotFoundException for an unknown name, so the null check only
         // covers a destroyed instance.
@@ -281,7 +281,7 @@ public class ZalvinorUIController : MonoBehaviour
         }
         else
         { 
-            return obj.GetComponent<ZalvinorUIViewBase>();
+            return obj.GetComponent<GiiUIViewBase>();
         }
     }
 
@@ -296,7 +296,7 @@ public class ZalvinorUIController : MonoBehaviour
     /// </summary>
     private void OnDestroy()
     {
-        ZalvinorSystem.ZalvinorAvatarsManager.getInstance().DisconnectServer();
+        GiiSystem.GiiAvatarsManager.getInstance().DisconnectServer();
     }
 
     /// <summary>
@@ -323,7 +323,7 @@ public class ZalvinorUIController : MonoBehaviour
 
             if (bActive)
             {
-                var uiViewBase = pair.Value.GetComponent<ZalvinorUIViewBase>();
+                var uiViewBase = pair.Value.GetComponent<GiiUIViewBase>();
                 if (uiViewBase != null)
                 {
                     uiViewBase.SetActiveUI();
@@ -357,7 +357,7 @@ public class ZalvinorUIController : MonoBehaviour
                 continue;
             }
 
-            var uiViewBase = pair.Value.GetComponent<ZalvinorUIViewBase>();
+            var uiViewBase = pair.Value.GetComponent<GiiUIViewBase>();
             if (uiViewBase != null)
             {
                 return uiViewBase.IsHitMenu(position);
@@ -384,13 +384,13 @@ public class ZalvinorUIController : MonoBehaviour
     {
         if (_progress != null)
         {
-            _progress.GetComponent<ZalvinorUIProgress>().HideLoading();
+            _progress.GetComponent<GiiUIProgress>().HideLoading();
         }
         else
         {
             _progress = Instantiate(_uiProgressPrefab, transform);
         }
-        _progress.GetComponent<ZalvinorUIProgress>().ShowLoading(caption);
+        _progress.GetComponent<GiiUIProgress>().ShowLoading(caption);
         _startProgressCount++;
     }
 
@@ -406,7 +406,7 @@ public class ZalvinorUIController : MonoBehaviour
         _startProgressCount--;
         if (_startProgressCount == 0)
         {
-            _progress.GetComponent<ZalvinorUIProgress>().HideLoading();
+            _progress.GetComponent<GiiUIProgress>().HideLoading();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using GiiServer;
 using GiiShared.Location;
 using UnityEngine;
@@ -17,30 +18,30 @@ public class RuleTests
     }
 
     [Fact]
-    public void RoomsGiveJoinersTheOthersLastStateAndBroadcastToTheirOwnMembersOnly()
+    public async Task RoomsGiveJoinersTheOthersLastStateAndBroadcastToTheirOwnMembersOnly()
     {
         var rooms = new Rooms();
         var (a, b, c) = (new Peer("a"), new Peer("b"), new Peer("c"));
         var (hubA, hubB, hubC) = (new LocationHub(rooms, a), new LocationHub(rooms, b), new LocationHub(rooms, c));
-        hubA.JoinAsync("r", "a").Wait();
-        hubC.JoinAsync("other", "c").Wait();
-        hubA.UpdateLocationAsync(Peer.At("a", "A", 1f, 2f)).Wait();
-        hubA.ItemLocationAsync(new ItemLocation { PlayerId = "a", Name = "Firewood1", State = (int)ItemState.Pickup }).Wait();
-        hubA.ItemLocationAsync(new ItemLocation { PlayerId = "a", Name = "Firewood1", State = (int)ItemState.Release }).Wait();
+        await hubA.JoinAsync("r", "a");
+        await hubC.JoinAsync("other", "c");
+        await hubA.UpdateLocationAsync(Peer.At("a", "A", 1f, 2f));
+        await hubA.ItemLocationAsync(new ItemLocation { PlayerId = "a", Name = "Firewood1", State = (int)ItemState.Pickup });
+        await hubA.ItemLocationAsync(new ItemLocation { PlayerId = "a", Name = "Firewood1", State = (int)ItemState.Release });
 
-        var joined = hubB.JoinAsync("r", "b").Result;
+        var joined = await hubB.JoinAsync("r", "b");
         Assert.Equal("a", Assert.Single(joined.ExistingPlayers).PlayerId);
         Assert.Equal((int)ItemState.Release, Assert.Single(joined.ExistingItems).State);
         Assert.Contains("joined b", a.Heard);
 
-        hubB.SendMessageAsync("hi").Wait();
+        await hubB.SendMessageAsync("hi");
         Assert.Contains("message b hi", a.Heard);
         Assert.Contains("message b hi", b.Heard);
         Assert.DoesNotContain("message b hi", c.Heard);
 
-        hubA.LeaveAsync().Wait();
+        await hubA.LeaveAsync();
         Assert.Contains("left a", b.Heard);
-        Assert.Empty(hubB.JoinAsync("r", "b").Result.ExistingPlayers);
+        Assert.Empty((await hubB.JoinAsync("r", "b")).ExistingPlayers);
     }
 
     [Fact]

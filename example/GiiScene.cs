@@ -25,11 +25,11 @@ public static class GiiScene
         prefabs.SetActive(false);
         var screens = new System.Collections.Generic.List<GameObject>
         {
-            Screen<GiiUIViewTop>("TopUI", prefabs),
-            Screen<GiiUIViewMain>("MainUI", prefabs),
-            Screen<GiiiUIViewPlay>("PlayUI", prefabs),
+            ScreenPrefab<GiiUIViewTop>("TopUI", prefabs),
+            ScreenPrefab<GiiUIViewMain>("MainUI", prefabs),
+            ScreenPrefab<GiiiUIViewPlay>("PlayUI", prefabs),
         };
-        var progress = Screen<GiiUIProgress>("Progress", prefabs);
+        var progress = ScreenPrefab<GiiUIProgress>("Progress", prefabs);
 
         var start = new GameObject("StartingPoint");
         start.transform.position = StartPoint;
@@ -76,7 +76,7 @@ public static class GiiScene
         return controller;
     }
 
-    private static GameObject Screen<T>(string name, GameObject holder) where T : Component
+    private static GameObject ScreenPrefab<T>(string name, GameObject holder) where T : Component
     {
         var obj = new GameObject(name);
         obj.transform.SetParent(holder.transform, false);

@@ -52,7 +52,9 @@ public class GiiCommands
                 Find<Button>(w[1]).Click();
                 return null;
             case "type":
-                Find<TextField>(w[1]).value = w.Length > 2 ? w[2] : "";
+                var field = Find<TextField>(w[1]);
+                field.Focus();
+                field.value = w.Length > 2 ? w[2] : "";
                 return null;
             case "select":
                 Find<DropdownField>(w[1]).value = w[2];

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace UnityEngine.AI;
 
-public enum NavMeshBuildSourceShape { Mesh, Terrain, Box }
+public enum NavMeshBuildSourceShape { Mesh, Terrain }
 
 public struct NavMeshBuildSettings
 {

@@ -34,14 +34,11 @@ public struct Vector2
     public float magnitude => MathF.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector2Int
@@ -78,7 +75,6 @@ public struct Vector3
     public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * Mathf.Sign(Dot(axis, Cross(a, b)));
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
@@ -207,8 +203,6 @@ public struct Quaternion
         Vector3 t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 }
 
 public struct Matrix4x4
@@ -272,8 +266,6 @@ public struct Rect
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     public float xMin => x;
-    public float yMin => y;
-    public float xMax => x + width;
     public float yMax => y + height;
     public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
 }

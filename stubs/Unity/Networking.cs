@@ -22,7 +22,7 @@ public sealed class DownloadHandler
 
 public sealed class UnityWebRequest : IDisposable
 {
-    public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+    public enum Result { Success = 1, ConnectionError, ProtocolError }
     public string url;
     /// <summary>Seconds; 0 waits without limit.</summary>
     public int timeout;

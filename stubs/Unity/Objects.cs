@@ -17,7 +17,7 @@ public sealed class RequireComponent : Attribute
     internal readonly Type Type;
     public RequireComponent(Type type) => Type = type;
 }
-public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsSortMode { None }
 
 public class Object
 {
@@ -28,9 +28,7 @@ public class Object
     public static implicit operator bool(Object o) => !(o is null || o._destroyed);
 
     public static void Destroy(Object o) => Engine.MarkDestroy(o);
-    public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, true, null, default);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null, default);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object => (T)Engine.Clone(original, parent, true, position, rotation);
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         => Engine.Objects.Where(g => g.activeInHierarchy).SelectMany(g => g._components.OfType<T>()).ToArray();
 }
@@ -191,14 +189,6 @@ public class MonoBehaviour : Behaviour
         c.Step();
         return c;
     }
-    public void StopCoroutine(Coroutine c)
-    {
-        if (c != null)
-        {
-            c.Done = true;
-            _coroutines.Remove(c);
-        }
-    }
     public void StopAllCoroutines()
     {
         _coroutines.ForEach(c => c.Done = true);
@@ -302,7 +292,6 @@ public sealed class Transform : Component
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
     public Matrix4x4 localToWorldMatrix => _parent == null ? Matrix4x4.TRS(_lp, _lr, _ls) : _parent.localToWorldMatrix * Matrix4x4.TRS(_lp, _lr, _ls);
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
@@ -311,22 +300,9 @@ public sealed class Transform : Component
         Vector3 v = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
         return new Vector3(v.x / s.x, v.y / s.y, v.z / s.z);
     }
-    public void LookAt(Transform target) => LookAt(target.position);
     public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
 
     public Transform parent { get => _parent; set => SetParent(value, true); }
-    public int childCount => _children.Count;
-    public Transform GetChild(int i) => _children[i];
-    public Transform Find(string path)
-    {
-        Transform t = this;
-        foreach (string part in path.Split('/'))
-        {
-            t = t?._children.FirstOrDefault(c => c.name == part);
-        }
-        return t;
-    }
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         bool was = gameObject.activeInHierarchy;

@@ -51,7 +51,6 @@ public struct RaycastHit
     public Vector3 point;
     public float distance;
     public Collider collider;
-    public Transform transform => collider?.transform;
 }
 
 public sealed class Rigidbody : Component

@@ -9,8 +9,8 @@ namespace UnityEngine;
 
 public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Delete = 127, KeypadEnter = 271 }
 public enum HumanBodyBones { Hips, Neck = 9, Head, RightHand = 18, LastBone = 55 }
-public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+public enum AnimatorUpdateMode { Normal }
+public enum TextAnchor { LowerCenter = 7 }
 
 public class Texture : Object
 {
@@ -61,9 +61,7 @@ public class Material : Object
         _keywords = new HashSet<string>(source._keywords);
     }
     public void SetColor(string prop, Color c) => _colors[prop] = c;
-    public Color GetColor(string prop) => _colors.GetValueOrDefault(prop, Color.white);
     public void EnableKeyword(string k) => _keywords.Add(k);
-    public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
 }
 
 public class Mesh : Object
@@ -177,9 +175,6 @@ public sealed class Animator : Behaviour
     public Transform GetBoneTransform(HumanBodyBones b) => _bones?[(int)b];
     public void SetInteger(string n, int v) => _params[n] = v;
     public int GetInteger(string n) => _params.GetValueOrDefault(n) is int i ? i : 0;
-    public void SetBool(string n, bool v) => _params[n] = v;
-    public bool GetBool(string n) => _params.GetValueOrDefault(n) is true;
-    public void SetTrigger(string n) => _params[n] = true;
 }
 
 public static class Resources

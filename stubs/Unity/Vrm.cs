@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace UniVRM10;
 
-public enum ControlRigGenerationOption { None, Generate }
+public enum ControlRigGenerationOption { Generate = 1 }
 public interface IAwaitCaller { }
 public delegate void VrmMetaInformationCallback(Texture2D thumbnail, object vrm10Meta, object vrm0Meta);
 

@@ -52,6 +52,7 @@ public class RoomTests
         world.Until(() => log.childCount == 2);
         Assert.Single(alice.Heard, h => h.StartsWith("message " + id));
         Assert.Equal("", world.Root("PlayUI").Q<TextField>("MessageField").value);
+        Assert.Equal(new Vector2(20f, 40f), UnityEngine.InputSystem.Keyboard.current.imeCursorPosition);
 
         var lines = world.Commands.Show();
         Assert.Contains($"\"Ann\" {Color.cyan}", lines);

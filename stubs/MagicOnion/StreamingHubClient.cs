@@ -42,7 +42,6 @@ namespace MagicOnion.Client
         readonly SynchronizationContext _context;
         readonly HubOutbox _outbox = new HubOutbox();
         readonly ConcurrentDictionary<int, TaskCompletionSource<byte[][]>> _pending = new ConcurrentDictionary<int, TaskCompletionSource<byte[][]>>();
-        Task _reading;
         int _lastId;
         volatile bool _closed;
 
@@ -56,18 +55,13 @@ namespace MagicOnion.Client
 
         public void Start()
         {
-            _reading = ReadAsync();
+            ReadAsync();
             WriteAsync();
         }
 
         /// <summary>Every hub method: sends the call and returns a task that ends with its own answer.</summary>
         public object Invoke(MethodInfo method, object[] args)
         {
-            if (method.Name == nameof(IStreamingHub<object, object>.DisposeAsync))
-            {
-                _outbox.Complete();
-                return _reading;
-            }
             var answer = new TaskCompletionSource<byte[][]>(TaskCreationOptions.RunContinuationsAsynchronously);
             var id = Interlocked.Increment(ref _lastId);
             _pending[id] = answer;

@@ -120,11 +120,6 @@ namespace GiiServer
             return InRoom(room => Broadcast(c => c.OnRecieveMessage(_playerId, message)));
         }
 
-        Task IStreamingHub<ILocationHub, ILocationHubReceiver>.DisposeAsync()
-        {
-            throw new NotSupportedException();
-        }
-
         Task InRoom(Action<Room> action)
         {
             lock (_rooms)

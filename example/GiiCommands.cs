@@ -10,7 +10,7 @@ using UnityEngine.UIElements;
 
 /// <summary>
 /// Runs one typed command a line: click NAME, type NAME TEXT, select NAME VALUE, key NAME KEY [shift],
-/// tap X Y, drag X1 Y1 X2 Y2, wait SECONDS, debug, show, quit.
+/// tap X Y, drag X1 Y1 X2 Y2, wheel DY, wait SECONDS, debug, show, quit.
 /// </summary>
 public class GiiCommands
 {
@@ -76,6 +76,10 @@ public class GiiCommands
                     Pointer(d[0] + (d[2] - d[0]) * i / 10, d[1] + (d[3] - d[1]) * i / 10, true);
                 }
                 Pointer(d[2], d[3], false);
+                return null;
+            case "wheel":
+                Mouse.current.scroll.Set(new Vector2(0f, Numbers(w, 1)[0]));
+                _frame();
                 return null;
             case "wait":
                 var until = Time.realtimeSinceStartup + float.Parse(w[1], CultureInfo.InvariantCulture);

@@ -10,7 +10,8 @@ public class GiiiUIViewPlay : GiiUIViewBase
     // スカイステートの順番
     public void SetSkyState(GiiUIController.SkyState state)
     {
-        _skyStateList.index = (int)state;
+        // Shown without a ChangeEvent, so a received state is not sent back to the room.
+        _skyStateList.SetValueWithoutNotify(_skyStateList.choices[(int)state]);
     }
     
     private VisualElement _root;

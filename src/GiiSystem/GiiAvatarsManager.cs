@@ -94,6 +94,8 @@ namespace GiiSystem
                 _avatorPrefab = vrmName;
                 // A fresh id on every connect. It also becomes the local avatar's GameObject name.
                 _playerId = Guid.NewGuid().ToString();
+                // The last location sent belongs to the previous connection: the new one sends its first at once.
+                _beforeLocation = null;
                 // The local avatar is created before the connection is attempted. It is returned
                 // even when connecting fails, and is null only if the VRM fails to load.
                 playerObj = await AddLocalPlayer(_playerName, _playerId, vrmName, firstPosition, Quaternion.identity);
@@ -115,7 +117,7 @@ namespace GiiSystem
                         AddRemotePlayer(loc.Name, loc.PlayerId, loc.Avatar,
                         new Vector3(loc.PositionX, loc.PositionY, loc.PositionZ),
                         Quaternion.Euler(loc.RotationX, loc.RotationY, loc.RotationZ),
-                        (GiiAnimController.ActionDef)loc.MoveSpeed);
+                        (GiiAnimController.ActionDef)loc.MoveSpeed, false);
                     }
                 });
                 // Items are matched across clients by GameObject name, so scene object names must
@@ -458,7 +460,7 @@ namespace GiiSystem
             lock (_lockObject) { _players.Add(playerId, obj); }
             return obj;
         }
-        public async void AddRemotePlayer(string playerName, string playerId, string prefabName, Vector3 position, Quaternion rotation, GiiAnimController.ActionDef action)
+        public async void AddRemotePlayer(string playerName, string playerId, string prefabName, Vector3 position, Quaternion rotation, GiiAnimController.ActionDef action, bool bSendEnvInfo = true)
         {
             lock (_lockObject)
             {
@@ -489,7 +491,8 @@ namespace GiiSystem
                 Debug.Log("プレイヤー参加 : [" + playerId + "] " + playerName);
             }
             // 現在の状況を送信
-            SendEnvInfo();
+            // Only the members already in the room send it, to a later joiner; the joiner's defaults stay its own.
+            if (bSendEnvInfo) { SendEnvInfo(); }
         }
         public void RemovePlayer(string playerId)
         {

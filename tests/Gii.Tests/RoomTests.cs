@@ -88,18 +88,22 @@ public class RoomTests
     public void TimeOfDayReachesTheRoomAndLaterJoiners()
     {
         using var world = new World(_server);
-        world.Join("Ann", "sky");
-        using var alice = Peer.Join(_server.Url, "sky", "alice");
-        world.Run("select EnvList 夜");
-        Assert.Equal("evening", RenderSettings.skybox.name);
-        world.Until(() => alice.Has("sky Night"));
-
+        using var alice = Peer.Join(_server.Url, "sky", "alice", Peer.At("alice", "Alice", 12f, 6f));
+        var id = world.Join("Ann", "sky").name;
+        world.Until(() => World.Manager.GetPlayer("alice") != null);
         alice.Send(hub => hub.SkyStateAsync((int)GiiUIController.SkyState.Dawn));
         world.Until(() => RenderSettings.skybox.name == "dawn");
         Assert.Equal("暁", world.Root("PlayUI").Q<DropdownField>("EnvList").value);
+        // What the joiner sent before this message has reached alice: neither its own Noon nor Dawn sent back.
+        world.Run("type MessageField sky", "click SendButton");
+        world.Until(() => alice.Has($"message {id} sky"));
+        Assert.Single(alice.Heard, h => h.StartsWith("sky") || h.StartsWith("stoke"));
 
+        world.Run("select EnvList 夜");
+        Assert.Equal("evening", RenderSettings.skybox.name);
+        world.Until(() => alice.Has("sky Night"));
         using var bob = Peer.Join(_server.Url, "sky", "bob", Peer.At("bob", "Bob", 12f, 6f));
-        world.Until(() => bob.Has("sky Dawn") && bob.Has("stoke 0.2"));
+        world.Until(() => bob.Has("sky Night") && bob.Has("stoke 0.2"));
     }
 
     [Fact]
@@ -134,6 +138,10 @@ public class RoomTests
 
         world.Run("click ExitButton");
         world.Until(() => alice.Has("left " + id) && !World.Connected());
+        lock (alice.Heard)
+        {
+            alice.Heard.Clear();
+        }
         Assert.True(world.Shown("MainUI"));
         Assert.Empty(Object.FindObjectsByType<Animator>(FindObjectsSortMode.None));
         Assert.Equal(0, world.Root("PlayUI").Q<ScrollView>("MessageLog").childCount);
@@ -141,5 +149,6 @@ public class RoomTests
         world.Run("click StartButton");
         world.Until(() => World.Connected() && World.Manager.GetPlayer("alice") != null);
         Assert.True(world.Shown("PlayUI"));
+        world.Until(() => alice.Has("at Ann IDLE"));
     }
 }

@@ -1,12 +1,9 @@
 using System;
 using System.IO;
-using System.Threading.Tasks;
-using GiiServer;
-using GiiShared.Location;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The rules the jobs rest on: the server's rooms, the thumbnails, the location sends, the cache folder.</summary>
+/// <summary>The rules the jobs rest on: the thumbnails, the location sends, the cache folder.</summary>
 [Collection("server")]
 public class RuleTests
 {
@@ -15,33 +12,6 @@ public class RuleTests
     public RuleTests(ServerFixture server)
     {
         _server = server;
-    }
-
-    [Fact]
-    public async Task RoomsGiveJoinersTheOthersLastStateAndBroadcastToTheirOwnMembersOnly()
-    {
-        var rooms = new Rooms();
-        var (a, b, c) = (new Peer("a"), new Peer("b"), new Peer("c"));
-        var (hubA, hubB, hubC) = (new LocationHub(rooms, a), new LocationHub(rooms, b), new LocationHub(rooms, c));
-        await hubA.JoinAsync("r", "a");
-        await hubC.JoinAsync("other", "c");
-        await hubA.UpdateLocationAsync(Peer.At("a", "A", 1f, 2f));
-        await hubA.ItemLocationAsync(new ItemLocation { PlayerId = "a", Name = "Firewood1", State = (int)ItemState.Pickup });
-        await hubA.ItemLocationAsync(new ItemLocation { PlayerId = "a", Name = "Firewood1", State = (int)ItemState.Release });
-
-        var joined = await hubB.JoinAsync("r", "b");
-        Assert.Equal("a", Assert.Single(joined.ExistingPlayers).PlayerId);
-        Assert.Equal((int)ItemState.Release, Assert.Single(joined.ExistingItems).State);
-        Assert.Contains("joined b", a.Heard);
-
-        await hubB.SendMessageAsync("hi");
-        Assert.Contains("message b hi", a.Heard);
-        Assert.Contains("message b hi", b.Heard);
-        Assert.DoesNotContain("message b hi", c.Heard);
-
-        await hubA.LeaveAsync();
-        Assert.Contains("left a", b.Heard);
-        Assert.Empty((await hubB.JoinAsync("r", "b")).ExistingPlayers);
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Linq;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.InputSystem;
 using Xunit;
 using static GiiAnimController;
 
@@ -32,8 +31,7 @@ public class WorldTests
         var orbit = Camera.main.transform.position;
         world.Run("drag 900 500 1000 500");
         Assert.NotEqual(orbit, Camera.main.transform.position);
-        Mouse.current.scroll.Set(new Vector2(0f, 2f));
-        world.Frames(1);
+        world.Run("wheel 2");
         Assert.Equal(3f, Vector3.Distance(Camera.main.transform.position, World.Manager.GetLocalPlayer().transform.position + Vector3.up), 1);
 
         world.Run("click ViewButton");

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem;
@@ -114,7 +115,7 @@ public class GiiCamera : MonoBehaviour
 
     void Update()
     {
-        if (this.enabled)
+        if (this.enabled && _bActive)
         {
             if (_target == null)
             {
@@ -213,8 +214,9 @@ public class GiiCamera : MonoBehaviour
         //指2本タッチ:ピンチイン、ピンチアウト
         if (fingerOnScreenCount > 1)
         {
-            TouchControl touch1 = Touchscreen.current.touches[0];
-            TouchControl touch2 = Touchscreen.current.touches[1];
+            // The two fingers down may sit in any touch slots.
+            TouchControl touch1 = Touchscreen.current.touches.Where(t => t.press.isPressed).ElementAt(0);
+            TouchControl touch2 = Touchscreen.current.touches.Where(t => t.press.isPressed).ElementAt(1);
 
             Vector2 pos1 = touch1.position.ReadValue();
             Vector2 pos2 = touch2.position.ReadValue();

@@ -99,7 +99,7 @@ public class GiiItemWoods: GiiItem
     /// </summary>
     public void ReleaseItemRemote(Animator animator, bool bStoke)
     {
-        StartCoroutine(PickDownAfterDelay(bStoke));
+        StartCoroutine(PickDownAfterDelay(bStoke, false));
     }
 
     public override void ReleaseItem(Animator animator, GiiAnimController animCtrl)
@@ -120,7 +120,7 @@ public class GiiItemWoods: GiiItem
         StartCoroutine(PickDownAfterDelay(bStoke));
     }
 
-    private System.Collections.IEnumerator PickDownAfterDelay(bool bStoke)
+    private System.Collections.IEnumerator PickDownAfterDelay(bool bStoke, bool bReport = true)
     {
         Debug.Log("薪を離す");
         // On stoke, the wood stays parented for 3 seconds, then hides for 30 seconds, then
@@ -138,9 +138,8 @@ public class GiiItemWoods: GiiItem
             transform.position = _firstPosition;
             transform.rotation = _firstRotation;
             SetVisible(true);
-            // Only the client that ran this sequence reports Repop. The remote path runs the same
-            // coroutine, so every client that replays a stoke also sends it.
-            GiiAvatarsManager.getInstance().SendFireWoodState(this, GiiShared.Location.ItemState.Repop);
+            // Only the client that ran this sequence reports Repop, not those that replay it.
+            if (bReport) { GiiAvatarsManager.getInstance().SendFireWoodState(this, GiiShared.Location.ItemState.Repop); }
         }
         else
         {

@@ -107,10 +107,16 @@ public class GiiUIController : MonoBehaviour
     public async void ConnectChunkServer()
     {
         ProgressStart("Load\r\nChunks");
-        await _streamingMgr.LoadChunk();
-        // The overlay hides only when the load count returns to zero, so this call may leave it
-        // showing if an avatar connect is still running.
-        ProgressEnd();
+        try
+        {
+            await _streamingMgr.LoadChunk();
+        }
+        finally
+        {
+            // The overlay hides only when the load count returns to zero, so this call may leave it
+            // showing if an avatar connect is still running.
+            ProgressEnd();
+        }
     }
 
     /// <summary>
@@ -289,7 +295,14 @@ public class GiiUIController : MonoBehaviour
     /// オブジェクトが無効になったとき
     /// </summary>
     private void OnDisable()
-    {}
+    {
+        // OnEnable builds the screens again.
+        foreach (var uiDocInstance in _instanceList.Values)
+        {
+            Destroy(uiDocInstance);
+        }
+        _instanceList.Clear();
+    }
 
     /// <summary>
     /// オブジェクトが破棄されたとき

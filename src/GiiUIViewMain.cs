@@ -167,7 +167,6 @@ public class GiiUIViewMain : GiiUIViewBase
     private async Task<bool> DownloadVrmFileAsync(string url, string savePath)
     {
         using var request = UnityWebRequest.Get(url);
-        request.certificateHandler = new AcceptAllCertificates();
 
         var operation = request.SendWebRequest();
 
@@ -202,7 +201,6 @@ public class GiiUIViewMain : GiiUIViewBase
 
         using (UnityWebRequest webRequest = UnityWebRequest.Get(listUrl))
         {
-            webRequest.certificateHandler = new AcceptAllCertificates();
             webRequest.timeout = 5;
             var consequence = webRequest.SendWebRequest();
             while (!consequence.isDone)

@@ -131,7 +131,7 @@ public class GiiiUIViewPlay : GiiUIViewBase
         _drinkButton = _root.Q<Button>("DrinkButton");
         _putButton = _root.Q<Button>("PutButton");
         _sendButton = _root.Q<Button>("SendButton");
-        _micButton = _root.Q<Button>("SendButton");
+        _micButton = _root.Q<Button>("MicButton");
         _messageField = _root.Q<TextField>("MessageField");
         _messageField.AddToClassList("custom-textfield");
         _messageLog = _root.Q<ScrollView>("MessageLog");

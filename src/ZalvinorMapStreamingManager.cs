@@ -168,11 +168,17 @@ public class ZalvinorMapStreamingManager : MonoBehaviour
         {
             var handle = Addressables.InstantiateAsync(address, pos, Quaternion.identity);
             GameObject obj = await handle.Task;
-            if (obj != null)
+            // A chunk that left the view while downloading is given back, as is a failed load.
+            if (obj != null && Mathf.Abs(x - _currentGrid.x) <= viewDistance && Mathf.Abs(z - _currentGrid.y) <= viewDistance)
             {
                 _loadedChunks.Add(key, obj);
                 _surfaceManager.RegistTarget(obj);
                 Debug.Log("サーバーからロード成功: " + key);
+            }
+            else
+            {
+                Addressables.Release(handle);
+                return;
             }
             var terrain = obj.GetComponentInChildren<Terrain>();
             if (terrain != null && terrain.materialTemplate != null)

@@ -21,6 +21,7 @@ public class ZalvinorNavMeshSurfaceManager : MonoBehaviour
     private List<GameObject> _bakeTarget = new List<GameObject>();
 
     private bool _bakeTargetChanged = false;
+    private AsyncOperation _bakeOperation;
 
     void Start()
     {
@@ -45,11 +46,11 @@ public class ZalvinorNavMeshSurfaceManager : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        if (_bakeTargetChanged)
+        if (_bakeTargetChanged && (_bakeOperation == null || _bakeOperation.isDone))
         {
             // The flag is cleared before the rebuild starts. Changes made during an async rebuild
-            // then trigger one further rebuild, and several changes in one frame share a single
-            // rebuild.
+            // then trigger one further rebuild once it has ended, and several changes in one frame
+            // share a single rebuild.
             _bakeTargetChanged = false;
             StartCoroutine(UpdateNavMeshRoutine());
         }
@@ -151,6 +152,7 @@ public class ZalvinorNavMeshSurfaceManager : MonoBehaviour
         var buildCenter = _playerTransform == null ? new Vector3(150, 0, 150) : _playerTransform.position;
         // 指定した範囲内で生成を行う
         var updateSurface = NavMeshBuilder.UpdateNavMeshDataAsync(_navMeshData, _buildSettings, _sources, new Bounds(buildCenter, new Vector3(300, 100, 300 )));
+        _bakeOperation = updateSurface;
         yield return updateSurface;
         var triangulation = NavMesh.CalculateTriangulation();
         Debug.Log(string.Format("Baked. NavMeshの頂点数: {0}", triangulation.vertices.Length));

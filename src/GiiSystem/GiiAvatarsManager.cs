@@ -485,8 +485,9 @@ namespace GiiSystem
             lock (_lockObject)
             {
                 // Dictionary.Add throws on an existing key, so the null placeholder has to be
-                // removed before the real object goes in.
-                _players.Remove(playerId);
+                // removed before the real object goes in. A player who left while loading has no
+                // placeholder left, and the loaded avatar is dropped.
+                if (!_players.Remove(playerId)) { UnityEngine.GameObject.Destroy(obj); return; }
                 _players.Add(playerId, obj);
                 Debug.Log("プレイヤー参加 : [" + playerId + "] " + playerName);
             }
@@ -501,8 +502,9 @@ namespace GiiSystem
                 if (_players.ContainsKey(playerId))
                 {
                     var obj = _players[playerId];
-                    var playerName = obj.GetComponent<GiiAvatarRemote>()._playerName;
-                    UnityEngine.GameObject.Destroy(obj);
+                    // The entry is still a null placeholder while the avatar loads.
+                    var playerName = obj?.GetComponent<GiiAvatarRemote>()?._playerName;
+                    if (obj != null) { UnityEngine.GameObject.Destroy(obj); }
                     _players.Remove(playerId);
                     Debug.Log("プレイヤー切断 : [" + playerId + "] " + playerName);
                 }

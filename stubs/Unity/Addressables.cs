@@ -1,4 +1,4 @@
-// Stand-in for the Addressables package (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement): the shipped catalog, InternalIdTransformFunc, InstantiateAsync of OBJ chunks fetched over HTTPS.
+// Stand-in for the Addressables package (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement): the shipped catalog, InternalIdTransformFunc, InstantiateAsync of OBJ chunks fetched over HTTPS, Release.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -101,6 +101,15 @@ namespace UnityEngine.AddressableAssets
                 go.AddComponent<MeshCollider>().sharedMesh = mesh;
                 return go;
             });
+        }
+
+        /// <summary>Gives back what the operation made: an instantiated GameObject is destroyed.</summary>
+        public static void Release<T>(AsyncOperationHandle<T> handle)
+        {
+            if (handle.Task.IsCompletedSuccessfully && handle.Task.Result is GameObject instance)
+            {
+                Object.Destroy(instance);
+            }
         }
 
         public static bool ReleaseInstance(GameObject instance)

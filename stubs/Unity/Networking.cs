@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.Networking (Unity engine): UnityWebRequest.Get over HttpClient, CertificateHandler, DownloadHandler.
+// Stand-in for UnityEngine.Networking (Unity engine): UnityWebRequest.Get over HttpClient (normal certificate validation), DownloadHandler.
 using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine.Networking;
-
-public class CertificateHandler : IDisposable
-{
-    /// <summary>Decides whether the server's certificate is accepted (Unity's default refuses).</summary>
-    protected virtual bool ValidateCertificate(byte[] certificateData) => false;
-    internal bool Validate(byte[] certificateData) => ValidateCertificate(certificateData);
-    public void Dispose() { }
-}
 
 public sealed class DownloadHandler
 {
@@ -26,7 +18,6 @@ public sealed class UnityWebRequest : IDisposable
     public string url;
     /// <summary>Seconds; 0 waits without limit.</summary>
     public int timeout;
-    public CertificateHandler certificateHandler;
     public DownloadHandler downloadHandler { get; } = new();
     public Result result { get; private set; }
     public string error { get; private set; }
@@ -47,13 +38,7 @@ public sealed class UnityWebRequest : IDisposable
 
     async Task Fetch()
     {
-        var handler = new HttpClientHandler();
-        CertificateHandler ch = certificateHandler;
-        if (ch != null)
-        {
-            handler.ServerCertificateCustomValidationCallback = (_, cert, _, _) => ch.Validate(cert.GetRawCertData());
-        }
-        using var client = new HttpClient(handler) { Timeout = timeout > 0 ? TimeSpan.FromSeconds(timeout) : Timeout.InfiniteTimeSpan };
+        using var client = new HttpClient { Timeout = timeout > 0 ? TimeSpan.FromSeconds(timeout) : Timeout.InfiniteTimeSpan };
         try
         {
             using HttpResponseMessage resp = await client.GetAsync(url);
@@ -68,5 +53,5 @@ public sealed class UnityWebRequest : IDisposable
         }
     }
 
-    public void Dispose() => certificateHandler?.Dispose();
+    public void Dispose() { }
 }

@@ -30,6 +30,8 @@ public static class Vrm10
         IAwaitCaller awaitCaller = null, bool loadIcon = true, CancellationToken token = default,
         VrmMetaInformationCallback vrmMetaInformationCallback = null)
     {
+        // As UniVRM's, the load never ends within the call that starts it.
+        await Task.Yield();
         byte[] glb = await File.ReadAllBytesAsync(path, token).ConfigureAwait(false);
         if (glb.Length < 20 || BitConverter.ToUInt32(glb, 0) != 0x46546C67 || BitConverter.ToUInt32(glb, 16) != 0x4E4F534A)
         {

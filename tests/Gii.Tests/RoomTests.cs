@@ -124,6 +124,14 @@ public class RoomTests
         world.Until(() => World.Manager.GetPlayer("alice") == null);
         world.Frames(1);
         Assert.True(remote == null);
+
+        // Bob comes and goes before a frame runs, so he leaves while his avatar still loads.
+        using var bob = Peer.Join(_server.Url, "remote", "bob", Peer.At("bob", "Bob", 8f, 6f));
+        bob.Send(hub => hub.LeaveAsync());
+        System.Threading.Thread.Sleep(300);
+        world.Frames(60);
+        Assert.Null(World.Manager.GetPlayer("bob"));
+        Assert.DoesNotContain("avatar Bob", world.Commands.Show());
     }
 
     [Fact]

@@ -215,8 +215,9 @@ public class GiiCamera : MonoBehaviour
         if (fingerOnScreenCount > 1)
         {
             // The two fingers down may sit in any touch slots.
-            TouchControl touch1 = Touchscreen.current.touches.Where(t => t.press.isPressed).ElementAt(0);
-            TouchControl touch2 = Touchscreen.current.touches.Where(t => t.press.isPressed).ElementAt(1);
+            TouchControl[] pressedTouches = Touchscreen.current.touches.Where(t => t.press.isPressed).ToArray();
+            TouchControl touch1 = pressedTouches[0];
+            TouchControl touch2 = pressedTouches[1];
 
             Vector2 pos1 = touch1.position.ReadValue();
             Vector2 pos2 = touch2.position.ReadValue();

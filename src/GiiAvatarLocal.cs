@@ -14,7 +14,7 @@ public class GiiAvatarLocal : MonoBehaviour, IGiiAvatarBase
     private Animator _animator;
     private NavMeshAgent _agent;
 
-    [HeaderAttribute("メッシュ設定")]
+    [Header("メッシュ設定")]
     [SerializeField] private float _Radius = 0.3f;
     [SerializeField] private float _BaseOffset = -0.0f;
 

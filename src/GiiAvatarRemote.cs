@@ -14,7 +14,7 @@ public class GiiAvatarRemote : MonoBehaviour, IGiiAvatarBase
     private NavMeshAgent _agent;
 
     //Netでの送信で位置情報がぶれるため補正
-    [HeaderAttribute("メッシュ設定")]
+    [Header("メッシュ設定")]
     [SerializeField] private float _Radius = 0.3f;
     [SerializeField] private float _BaseOffset = -0.0f;
 

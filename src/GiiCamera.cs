@@ -16,13 +16,13 @@ public class GiiCamera : MonoBehaviour
     /// <summary>
     /// ターゲット設定
     /// </summary>
-    [HeaderAttribute("ターゲット設定")]
+    [Header("ターゲット設定")]
     [SerializeField] private Transform _target = null;
 
     /// <summary>
     /// 距離設定
     /// </summary>
-    [HeaderAttribute("距離の設定")]
+    [Header("距離の設定")]
     [SerializeField] private float _distance = 5.0f;
     [SerializeField] private float _minDistance = 2.0f;
     [SerializeField] private float _maxDistance = 15.0f;
@@ -30,7 +30,7 @@ public class GiiCamera : MonoBehaviour
     /// <summary>
     /// 速度設定
     /// </summary>
-    [HeaderAttribute("速度の設定")]
+    [Header("速度の設定")]
     [SerializeField] private float _zoomSpeed = 1.0f;
 
     /// <summary>

@@ -11,7 +11,7 @@ public class GiiCameraFps : MonoBehaviour
     /// <summary>
     /// ターゲット設定
     /// </summary>
-    [HeaderAttribute("ターゲット設定")]
+    [Header("ターゲット設定")]
     [SerializeField] private GameObject _target = null;
 
     /// <summary>

@@ -27,7 +27,7 @@ public static class GiiScene
         {
             ScreenPrefab<GiiUIViewTop>("TopUI", prefabs),
             ScreenPrefab<GiiUIViewMain>("MainUI", prefabs),
-            ScreenPrefab<GiiiUIViewPlay>("PlayUI", prefabs),
+            ScreenPrefab<GiiUIViewPlay>("PlayUI", prefabs),
         };
         var progress = ScreenPrefab<GiiUIProgress>("Progress", prefabs);
 

@@ -96,7 +96,7 @@ public class GiiUIController : MonoBehaviour
         }
         else
         {
-            var playUI = (GiiiUIViewPlay)GetZalvinorUI("PlayUI");
+            var playUI = (GiiUIViewPlay)GetZalvinorUI("PlayUI");
             if (playUI != null)
             {
                 playUI.SetSkyState(skyState);
@@ -351,7 +351,7 @@ public class GiiUIController : MonoBehaviour
     public void OnRecieveMessage(GameObject sender, string message)
     {
 
-        var playUI = (GiiiUIViewPlay)GetZalvinorUI("PlayUI");
+        var playUI = (GiiUIViewPlay)GetZalvinorUI("PlayUI");
         if (playUI != null)
         {
             playUI.OnRecieveMessage(sender, message);

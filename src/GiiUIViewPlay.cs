@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using static GiiUIController;
 
-public class GiiiUIViewPlay : GiiUIViewBase
+public class GiiUIViewPlay : GiiUIViewBase
 {
     // スカイステートの順番
     public void SetSkyState(GiiUIController.SkyState state)

@@ -308,10 +308,10 @@ public class GiiCamera : MonoBehaviour
     /// <summary>
     /// カメラ補完
     /// </summary>
-    /// <param name="_direction">カメラの向き</param>
-    /// <param name="_distance">カメラの距離</param>
+    /// <param name="direction">カメラの向き</param>
+    /// <param name="distance">カメラの距離</param>
     /// <returns>カメラの位置</returns>
-    private Vector3 GetDestination(Vector3 _direction, float _distance)
+    private Vector3 GetDestination(Vector3 direction, float distance)
     {
         // カメラの正面注視点を求める
         Vector3 center = _target.transform.position;
@@ -320,7 +320,7 @@ public class GiiCamera : MonoBehaviour
         center.y = center.y + _offset;
 
         // 座標を求める
-        Vector3 destination = _direction * _distance + center;
+        Vector3 destination = direction * distance + center;
         return destination;
     }
 

@@ -35,7 +35,7 @@ public class GiiUIViewBase : MonoBehaviour
     {
     }
 
-    public virtual bool IsHitMenu(Vector2 posiiton)
+    public virtual bool IsHitMenu(Vector2 position)
     {
         return false;
     }

@@ -202,8 +202,8 @@ public class GiiUIViewMain : GiiUIViewBase
         using (UnityWebRequest webRequest = UnityWebRequest.Get(listUrl))
         {
             webRequest.timeout = 5;
-            var consequence = webRequest.SendWebRequest();
-            while (!consequence.isDone)
+            var operation = webRequest.SendWebRequest();
+            while (!operation.isDone)
             {
                 await Task.Yield();
             }

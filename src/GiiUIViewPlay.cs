@@ -78,28 +78,28 @@ public class GiiUIViewPlay : GiiUIViewBase
         container.Add(character);
         //プレイヤー&メッセージ
         var vertical = new VisualElement();
-        var playerMessage = new Label(senderName);
-        playerMessage.AddToClassList("player-name");
-        playerMessage.style.color = senderColor;
-        playerMessage.style.fontSize = 12;
-        vertical.Add(playerMessage);
-        var nameMessage = new Label(message);
-        nameMessage.AddToClassList("message-text");
-        nameMessage.style.color = Color.white;
-        nameMessage.style.fontSize = 12;
-        nameMessage.style.whiteSpace = WhiteSpace.Normal;   // テキストを折り返す場合
-        vertical.Add(nameMessage);
+        var nameLabel = new Label(senderName);
+        nameLabel.AddToClassList("player-name");
+        nameLabel.style.color = senderColor;
+        nameLabel.style.fontSize = 12;
+        vertical.Add(nameLabel);
+        var messageLabel = new Label(message);
+        messageLabel.AddToClassList("message-text");
+        messageLabel.style.color = Color.white;
+        messageLabel.style.fontSize = 12;
+        messageLabel.style.whiteSpace = WhiteSpace.Normal;   // テキストを折り返す場合
+        vertical.Add(messageLabel);
         container.Add(vertical);
 
         // スタイル微調整（余白の調整）
-        playerMessage.style.marginBottom = 0;
-        playerMessage.style.marginTop = 2;
-        playerMessage.style.paddingBottom = 0;
-        playerMessage.style.paddingTop = 1;
-        nameMessage.style.marginBottom = 1;
-        nameMessage.style.marginTop = 0;
-        nameMessage.style.paddingBottom = 1;
-        nameMessage.style.paddingTop = 0;
+        nameLabel.style.marginBottom = 0;
+        nameLabel.style.marginTop = 2;
+        nameLabel.style.paddingBottom = 0;
+        nameLabel.style.paddingTop = 1;
+        messageLabel.style.marginBottom = 1;
+        messageLabel.style.marginTop = 0;
+        messageLabel.style.paddingBottom = 1;
+        messageLabel.style.paddingTop = 0;
         // ScrollView に追加
         _messageLog.Add(container);
 
@@ -256,10 +256,10 @@ public class GiiUIViewPlay : GiiUIViewBase
 
 
     //ドラッグ中かどうかの判定（play画面のみ操作するUIがある。ドラッグ完了とクリック判定がかぶる）
-    public override bool IsHitMenu(Vector2 posiiton)
+    public override bool IsHitMenu(Vector2 position)
     {
         // Screen座標(左下原点) -> Screen座標(左上原点) に変換
-        Vector2 screenPosUIToolkit = new Vector2(posiiton.x, Screen.height - posiiton.y);
+        Vector2 screenPosUIToolkit = new Vector2(position.x, Screen.height - position.y);
 
         var panel = _root.panel;
         if (panel == null)

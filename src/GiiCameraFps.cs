@@ -105,10 +105,9 @@ public class GiiCameraFps : MonoBehaviour
         _agent = _target.GetComponent<NavMeshAgent>();
         _animator = _target.GetComponent<Animator>();
         _avatar = _target.GetComponent<GiiAvatarLocal>();
-        GiiAvatarLocal local = _target.GetComponent<GiiAvatarLocal>();
-        if (local != null)
+        if (_avatar != null)
         {
-            _playerId = local._playerId;
+            _playerId = _avatar._playerId;
         }
 
         transform.position = _target.transform.position;

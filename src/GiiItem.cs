@@ -259,7 +259,7 @@ public class GiiItemBonfire : GiiItem
     /// <summary>
     /// 炎
     /// </summary>
-    private float _flameSize = 0.2f;
+    private float _flameSize = FIRE_INIT;
 
     private ParticleSystem _fire;
     private float _timer;

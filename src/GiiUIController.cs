@@ -264,7 +264,6 @@ public class GiiUIController : MonoBehaviour
                 startPage = uiDocPrefab.name;
             }
 
-            var uiDocument = uiDocInstance.GetComponent<UIDocument>();
             var uiViewBase = uiDocInstance.GetComponent<GiiUIViewBase>();
             if (uiViewBase != null)
             {

@@ -197,7 +197,7 @@ public class GiiUIViewMain : GiiUIViewBase
 
     public async Task<List<string>> GetVrmFileListAsync()
     {
-        string listUrl = (GiiAvatarsManager.getInstance().GetServerUrl()) + "/assets/avatars/list";
+        string listUrl = GiiAvatarsManager.getInstance().GetServerUrl() + "/assets/avatars/list";
 
         using (UnityWebRequest webRequest = UnityWebRequest.Get(listUrl))
         {
